@@ -91,11 +91,13 @@ namespace CelestialComponents
             string staging = Path.Combine(state, Guid.ParseExact(journal.transaction, "N").ToString("N"));
             Entry[] entries = release.files.Where(entry => journal.paths.Contains(entry.path)).ToArray();
             foreach (Entry entry in entries) if (File.Exists(Target(staging, entry)) ? !Matches(Target(staging, entry), entry) : !Matches(Target(root, entry), entry)) throw new InvalidDataException("A staged component does not match its release: " + entry.path);
-            foreach (Entry entry in entries.Where(entry => File.Exists(Target(staging, entry))))
+            foreach (Entry entry in entries)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Target(root, entry)));
-                if (File.Exists(Target(root, entry))) File.Delete(Target(root, entry));
-                File.Move(Target(staging, entry), Target(root, entry));
+                string staged = Target(staging, entry), target = Target(root, entry);
+                if (!File.Exists(staged)) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                if (File.Exists(target)) File.Delete(target);
+                File.Move(staged, target);
             }
             File.Delete(Path.Combine(state, "journal.json"));
             if (Directory.Exists(staging)) Directory.Delete(staging, true);
