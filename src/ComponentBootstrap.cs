@@ -55,7 +55,7 @@ internal static class ComponentBootstrap
             // Normalize can move up from a Mir4Launcher or Mir4Client folder, so a root that
             // differs from its canonical form counts as an external copy.
             string canonicalRoot = CelestialComponents.InstallationLocator.Normalize(root);
-            if (!string.Equals(root, canonicalRoot, StringComparison.OrdinalIgnoreCase) || !CelestialComponents.InstallationLocator.ValidEntry(canonicalRoot, Assembly.GetExecutingAssembly().Location, selfUpdater)) throw new System.IO.InvalidDataException("Internal commands must run from the Celestial installation, not an external copy.");
+            if (!string.Equals(root, canonicalRoot, StringComparison.OrdinalIgnoreCase) || !CelestialComponents.InstallationLocator.ValidEntry(canonicalRoot, Assembly.GetExecutingAssembly().Location, selfUpdater)) throw new InvalidDataException("Internal commands must run from the Celestial installation, not an external copy.");
             // This elevated branch is started only by EnsureNoNetworkPolicy, and it returns before
             // any sync work.
             if (!selfUpdater && args.Length == 1 && args[0] == "--remove-network-policy")
@@ -65,7 +65,7 @@ internal static class ComponentBootstrap
             }
             // Any argument other than --check-game is rejected here, after the entry check, so
             // unknown flags never reach the sync.
-            if (!selfUpdater && args.Length != 0 && !gameCommand) throw new System.ArgumentException("Unsupported launcher argument.");
+            if (!selfUpdater && args.Length != 0 && !gameCommand) throw new ArgumentException("Unsupported launcher argument.");
             string originalTarget = Path.Combine(root, "Mir4Launcher", "Mir4Launcher.exe");
             string launcherTarget = Path.Combine(root, "Mir4Launcher", "CelestialLauncher.exe");
             if (selfUpdater)
@@ -75,8 +75,7 @@ internal static class ComponentBootstrap
                 // are ignored.
                 foreach (string processName in new string[] { "CelestialLauncher", "Mir4Launcher" })
                 {
-                    Process[] active = Process.GetProcessesByName(processName);
-                    foreach (Process candidate in active)
+                    foreach (Process candidate in Process.GetProcessesByName(processName))
                     {
                         string owned = processName == "Mir4Launcher" ? originalTarget : launcherTarget;
                         // Disposing each candidate releases its handle even when the wait throws.
@@ -101,15 +100,12 @@ internal static class ComponentBootstrap
             engine.Log = delegate(string message) { Trace(root, message); };
             if (!selfUpdater && !gameCommand)
             {
-                // The captured copy keeps the cleanup delegate bound to the value of root at this
-                // point.
-                string cleanRoot = root;
                 engine.InsideLock = delegate(CelestialComponents.Release release)
                 {
                     // Cleanup runs inside the engine lock for the release being applied. Its
                     // failure is only logged so a completed sync is not reported as failed.
-                    try { CelestialComponents.Cleanup.Run(cleanRoot, CelestialComponents.Cleanup.Load(), release, DateTime.UtcNow, delegate(string message) { Trace(cleanRoot, message); }); }
-                    catch (Exception exception) { Trace(cleanRoot, "cleanup_failed type=" + exception.GetType().Name); }
+                    try { CelestialComponents.Cleanup.Run(root, CelestialComponents.Cleanup.Load(), release, DateTime.UtcNow, delegate(string message) { Trace(root, message); }); }
+                    catch (Exception exception) { Trace(root, "cleanup_failed type=" + exception.GetType().Name); }
                 };
             }
             // The updater syncs only the launcher, --check-game syncs game files, and a plain
